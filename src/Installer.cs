@@ -92,7 +92,7 @@ internal class InstallerForm : Form
     private static readonly Color Accent = Color.FromArgb(232, 163, 61);
 
     // Where the installer looks for the manifest.
-    private const string Feed = "https://updates.example";
+    private static readonly string Feed = Environment.GetEnvironmentVariable("INSTALLER_FEED") ?? "https://updates.example";
     private const string Channel = "stable";
     // Inno Setup registers the uninstall entry under the AppId.
     private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{7B1C2A0E-5F4A-4D3B-9C21-0A6E2F3D4C5B}_is1";
