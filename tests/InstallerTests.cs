@@ -23,6 +23,7 @@ public class InstallerTests
     // The runner shadow-copies the test assembly; the build output stays the base folder.
     private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
     private static readonly byte[] Setup = File.ReadAllBytes(Path.Combine(Bin, "Setup.exe"));
+    private static readonly string SetupPath = Path.Combine(Path.GetTempPath(), "Track2go-install", "Track2go-Setup-1.2.0.exe");
     private static readonly int Port;
 
     private InstallerForm _form;
@@ -72,7 +73,6 @@ public class InstallerTests
             feed.Publish("1.2.0", Setup);
             // Not installed, and installed older: the text shows and the download runs on to the
             // setup, which closes the window.
-            Install(null);
             Run(Step(() => Info == "Track2go is not installed on this computer yet. Latest: v1.2.0"));
             Assert.Equal("1.2.0", Registered("DisplayVersion"));
             Install("1.0.0");
@@ -121,7 +121,6 @@ public class InstallerTests
     [Fact]
     public void DownloadWithWrongSizeOrHashIsDeletedAndRetried()
     {
-        string setupPath = Path.Combine(Path.GetTempPath(), "Track2go-install", "Track2go-Setup-1.2.0.exe");
         byte[] corrupt = (byte[])Setup.Clone();
         corrupt[corrupt.Length / 2] ^= 0xFF;
         using (Feed feed = new Feed())
@@ -130,7 +129,7 @@ public class InstallerTests
             feed.Publish("1.2.0", Setup, null, j => j.Replace("\"size\":" + Setup.Length, "\"size\":" + (Setup.Length + 1)));
             Run(Step(Incomplete, delegate
             {
-                Assert.False(File.Exists(setupPath));
+                Assert.False(File.Exists(SetupPath));
                 Button("_close").PerformClick();
             }));
             // Parts of the right size with one byte changed; Retry downloads again, from a mended
@@ -138,7 +137,7 @@ public class InstallerTests
             feed.Publish("1.2.0", Setup, corrupt);
             Run(Step(Incomplete, delegate
             {
-                Assert.False(File.Exists(setupPath));
+                Assert.False(File.Exists(SetupPath));
                 feed.Publish("1.2.0", Setup);
                 Button("_main").PerformClick();
             }));
@@ -167,7 +166,6 @@ public class InstallerTests
     [Fact]
     public void CloseDuringDownloadCancelsIt()
     {
-        string setupPath = Path.Combine(Path.GetTempPath(), "Track2go-install", "Track2go-Setup-1.2.0.exe");
         using (Feed feed = new Feed())
         {
             feed.Slow = true;
@@ -176,7 +174,7 @@ public class InstallerTests
             // Long enough for the slow parts to end; a worker that went on would fill the file.
             Thread.Sleep(Setup.Length / Feed.Chunk * Feed.Pause + 2000);
         }
-        Assert.True(new FileInfo(setupPath).Length < Setup.Length, "the download went on after Close");
+        Assert.True(new FileInfo(SetupPath).Length < Setup.Length, "the download went on after Close");
         Assert.Null(Registered("DisplayVersion"));
     }
 
