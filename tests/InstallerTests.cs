@@ -24,16 +24,16 @@ public class InstallerTests
     private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
     private static readonly byte[] Setup = File.ReadAllBytes(Path.Combine(Bin, "Setup.exe"));
     private static readonly string SetupPath = Path.Combine(Path.GetTempPath(), "Track2go-install", "Track2go-Setup-1.2.0.exe");
-    private static readonly int Port;
+    private static readonly string FeedUrl;
 
     private InstallerForm _form;
 
     static InstallerTests()
     {
         TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start(); Port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
+        free.Start(); FeedUrl = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
         // The installer reads both once, so they are set before its types are first touched.
-        Environment.SetEnvironmentVariable("INSTALLER_FEED", "http://127.0.0.1:" + Port);
+        Environment.SetEnvironmentVariable("INSTALLER_FEED", FeedUrl);
         string registry = Path.Combine(Path.GetTempPath(), "installer-tests-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
         // Strings picks its table once, from the UI culture of the thread that first reads it.
@@ -51,7 +51,7 @@ public class InstallerTests
             feed.Publish("1.2.0", Setup);
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "Installer.exe") + "\"");
             start.UseShellExecute = false;
-            start.EnvironmentVariables["INSTALLER_FEED"] = "http://127.0.0.1:" + Port;
+            start.EnvironmentVariables["INSTALLER_FEED"] = FeedUrl;
             start.EnvironmentVariables["LANG"] = "zh_TW.UTF-8";
             start.EnvironmentVariables.Remove("LC_ALL");
             start.EnvironmentVariables.Remove("LC_MESSAGES");
@@ -276,7 +276,7 @@ public class InstallerTests
 
         public Feed()
         {
-            _listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
+            _listener.Prefixes.Add(FeedUrl + "/");
             _listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
         }
