@@ -374,7 +374,7 @@ internal class InstallerForm : Form
         // Each protocol flag is added in its own try, so one that this runtime rejects does not
         // stop the other or the startup.
         try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { }
-        try { ServicePointManager.SecurityProtocol |= (SecurityProtocolType)0x3000; } catch { }
+        try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls13; } catch { }
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         Application.Run(new InstallerForm());
