@@ -37,11 +37,11 @@ internal static class Strings
             return (name.StartsWith("zh-Hant", StringComparison.OrdinalIgnoreCase)
                  || name == "zh-TW" || name == "zh-HK" || name == "zh-MO") ? "zh-TW" : "zh-CN";
         // Languages with no table, such as "de", fall back to English. Every table must keep the
-        // same 15 entries in the order listed above S, because Get indexes by position.
-        return S.ContainsKey(two) ? two : "en";
+        // same 15 entries in the order listed above Tables, because Get indexes by position.
+        return Tables.ContainsKey(two) ? two : "en";
     }
 
-    public static string Get(int i) { return S[Lang][i]; }
+    public static string Get(int i) { return Tables[Lang][i]; }
 
     // Inno Setup's own language file.
     public static string InnoLang()
@@ -64,7 +64,7 @@ internal static class Strings
     // 4 Downloading vY p%, 5 Verifying, 6 Setup opened, 7 Up to date vX,
     // 8 No internet, 9 Incomplete download, 10 Retry, 11 Cancel, 12 Close,
     // 13 Install again, 14 Install.
-    private static readonly Dictionary<string, string[]> S = new Dictionary<string, string[]>
+    private static readonly Dictionary<string, string[]> Tables = new Dictionary<string, string[]>
     {
         {"en",    new[]{"Valtavan Track2go Installer", "Checking for the latest version…", "Installed: v{0}   →   Latest: v{1}", "Track2go is not installed on this computer yet. Latest: v{0}", "Downloading Track2go v{0}…  {1}%", "Checking the download…", "The Track2go setup has opened. Follow it to finish the installation.", "This computer already has the latest version (v{0}).", "Cannot reach the Track2go update site. Make sure this computer is on the internet (not on Valtavan_Track2go), then press Retry.", "The download was incomplete. Press Retry.", "Retry", "Cancel", "Close", "Install again", "Install"}},
         {"zh-TW", new[]{"Valtavan Track2go 安裝程式", "正在查詢最新版本…", "目前安裝：v{0}　→　最新版：v{1}", "這台電腦還沒有安裝 Track2go。最新版：v{0}", "正在下載 Track2go v{0}…　{1}%", "正在核對檔案…", "Track2go 安裝畫面已開啟，請照畫面完成安裝。", "這台電腦已經是最新版（v{0}）。", "連不上 Track2go 更新站。請確認這台電腦有網路（不要連 Valtavan_Track2go），再按「重試」。", "下載的檔案不完整，請按「重試」。", "重試", "取消", "關閉", "重新安裝", "安裝"}},
@@ -78,8 +78,8 @@ internal static class Strings
     };
 
     /// <summary>
-    /// Lang must stay declared below S. Static initializers run in text order, and LangOf reads S,
-    /// so moving this line above S would read a null dictionary.
+    /// Lang must stay declared below Tables. Static initializers run in text order, and LangOf reads
+    /// Tables, so moving this line above Tables would read a null dictionary.
     /// </summary>
     public static readonly string Lang = LangOf(System.Globalization.CultureInfo.CurrentUICulture);
 }

@@ -182,7 +182,7 @@ public class InstallerTests
     public void LanguageFollowsTheUiCulture()
     {
         Dictionary<string, string[]> tables = (Dictionary<string, string[]>)typeof(Strings)
-            .GetField("S", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            .GetField("Tables", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         Assert.All(tables.Values, t => Assert.Equal(15, t.Length));
 
         MethodInfo langOf = typeof(Strings).GetMethod("LangOf", BindingFlags.NonPublic | BindingFlags.Static);
