@@ -106,7 +106,7 @@ internal class InstallerForm : Form
     private readonly Button _close;
 
     private CancellationTokenSource _cts;
-    private Manifest _m;
+    private Manifest _manifest;
     private Next _next;
 
     public InstallerForm()
@@ -214,7 +214,7 @@ internal class InstallerForm : Form
 
         try
         {
-            _m = await Task.Run(() =>
+            _manifest = await Task.Run(() =>
             {
                 HttpWebRequest r = (HttpWebRequest)WebRequest.Create(Feed + "/" + Channel + "/latest.json");
                 // no-cache asks caches along the way not to serve an older latest.json.
@@ -225,7 +225,7 @@ internal class InstallerForm : Form
             });
             // A manifest with no version or no parts is handled like an unreachable site: the user
             // gets the Retry prompt.
-            if (_m == null || string.IsNullOrEmpty(_m.Version) || _m.Parts == null || _m.Parts.Length == 0)
+            if (_manifest == null || string.IsNullOrEmpty(_manifest.Version) || _manifest.Parts == null || _manifest.Parts.Length == 0)
                 throw new InvalidDataException("manifest");
         }
         catch (Exception)
@@ -238,11 +238,11 @@ internal class InstallerForm : Form
         string installedVersion = Installed();
         if (installedVersion == null)
         {
-            _info.Text = string.Format(Strings.Get(3), _m.Version);
+            _info.Text = string.Format(Strings.Get(3), _manifest.Version);
         }
-        else if (Newer(_m.Version, installedVersion))
+        else if (Newer(_manifest.Version, installedVersion))
         {
-            _info.Text = string.Format(Strings.Get(2), installedVersion, _m.Version);
+            _info.Text = string.Format(Strings.Get(2), installedVersion, _manifest.Version);
         }
         else
         {
@@ -250,7 +250,7 @@ internal class InstallerForm : Form
             _status.Text = string.Format(Strings.Get(7), installedVersion);
             // The installed version is newer than the feed, so no install is offered. Equal
             // versions still get Install again.
-            if (Newer(installedVersion, _m.Version)) Buttons(null, Next.Close, Strings.Get(12));
+            if (Newer(installedVersion, _manifest.Version)) Buttons(null, Next.Close, Strings.Get(12));
             else Buttons(Strings.Get(13), Next.Install, Strings.Get(12));
             return;
         }
@@ -276,10 +276,10 @@ internal class InstallerForm : Form
         string dir = Path.Combine(Path.GetTempPath(), "Track2go-install");
         // FileMode.Create overwrites whatever an earlier attempt left at this path, so a retry
         // always starts from byte 0.
-        string setupPath = Path.Combine(dir, "Track2go-Setup-" + _m.Version + ".exe");
-        // Work from a local copy so this download stays tied to one manifest, even if _m is
+        string setupPath = Path.Combine(dir, "Track2go-Setup-" + _manifest.Version + ".exe");
+        // Work from a local copy so this download stays tied to one manifest, even if _manifest is
         // reassigned by a later check.
-        Manifest targetManifest = _m;
+        Manifest targetManifest = _manifest;
         SynchronizationContext uiContext = SynchronizationContext.Current;
 
         try
