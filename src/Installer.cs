@@ -316,13 +316,13 @@ internal class InstallerForm : Form
                                 // gives 250: the bar sits at a quarter and the text shows 25%. The
                                 // value is capped at 1000 if more bytes arrive than Size promises.
                                 // A Size of 0 keeps the bar at 0 instead of dividing by zero.
-                                int pct = targetManifest.Size > 0 ? (int)Math.Min(1000L, done * 1000L / targetManifest.Size) : 0;
+                                int permille = targetManifest.Size > 0 ? (int)Math.Min(1000L, done * 1000L / targetManifest.Size) : 0;
                                 // The worker thread must not touch controls, so updates are posted
                                 // to the UI context captured before Task.Run. Posting only when
                                 // the tenth-percent value changes limits UI messages to about
                                 // 1001.
-                                if (pct != last) { last = pct; uiContext.Post(delegate { _bar.Value = pct;
-                                    _status.Text = string.Format(Strings.Get(4), targetManifest.Version, pct / 10); }, null); }
+                                if (permille != last) { last = permille; uiContext.Post(delegate { _bar.Value = permille;
+                                    _status.Text = string.Format(Strings.Get(4), targetManifest.Version, permille / 10); }, null); }
                             }
                         }
                     }
